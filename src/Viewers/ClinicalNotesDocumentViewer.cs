@@ -306,6 +306,7 @@ namespace MinoTia.DocumentManagement.Viewers
                 else
                 {
                     ReportChoice rc = new ReportChoice(doc, reports, false);
+                    rc.ShowDialog();
                 }
             }
             catch (Exception e)
@@ -554,9 +555,7 @@ namespace MinoTia.DocumentManagement.Viewers
 
             if (app.Signature != null)
             {
-                _file.Data = ConvertUtil.GetBytes(app.Document);
-                // If a hash is already stored, this throws after Data has been replaced with the
-                // newly signed document, so the new content stays on the file.
+                // A stored hash throws before anything on the file changes.
                 if (_file.Properties.ContainsKey("hash"))
                 {
                     if (!string.IsNullOrEmpty((string)_file.Properties["hash"]))
@@ -565,6 +564,8 @@ namespace MinoTia.DocumentManagement.Viewers
                 }
                 else
                     _file.Properties.Add("hash", System.Convert.ToBase64String(app.Signature));
+
+                _file.Data = ConvertUtil.GetBytes(app.Document);
 
                 return true;
             }
