@@ -23,12 +23,26 @@ namespace MinoTia.Archetypes.Model
     public class Archetype
     {
         private readonly Dictionary<object, Dictionary<string, List<object>>> _variants = new Dictionary<object, Dictionary<string, List<object>>>();
-        private readonly List<string> _tokens;
+        private List<string> _tokens;
         private int _position;
 
-        public Archetype(string path) : this(File.ReadAllText(path), true) { }
+        public Archetype(string path)
+        {
+            Read(File.ReadAllText(path));
+        }
 
-        internal Archetype(string text, bool isText)
+        private Archetype() { }
+
+        internal static Archetype FromText(string text)
+        {
+            Archetype archetype = new Archetype();
+            archetype.Read(text);
+            return archetype;
+        }
+
+        public object DefinedObject { get; private set; }
+
+        private void Read(string text)
         {
             System.Text.RegularExpressions.Match start = Regex.Match(text, @"^definition\s*$", RegexOptions.Multiline);
             if (!start.Success)
@@ -37,8 +51,6 @@ namespace MinoTia.Archetypes.Model
                 .Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value).ToList();
             DefinedObject = ReadNode();
         }
-
-        public object DefinedObject { get; private set; }
 
         /// <summary>The alternatives that the archetype gives for an attribute of one of its objects.</summary>
         public Match GetVariants(object definedObject, string attribute)
@@ -120,7 +132,7 @@ namespace MinoTia.Templates
 
         public void ParseArchetype()
         {
-            Archetype = new Archetype(ArchetypeDefinition, true);
+            Archetype = Archetype.FromText(ArchetypeDefinition);
         }
     }
 
