@@ -2,6 +2,7 @@
 // from the host's context, readers of those parts, and small conversion and guard helpers.
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Xml.Serialization;
 using MinoTia.DocumentManagement;
@@ -142,9 +143,7 @@ namespace MinoTia.Utilities
 
         public static II GetEncompassingEncounterFirstId(Requirement requirement, ClinicalDocument doc)
         {
-            EncompassingEncounter encounter = GetEncounter(doc);
-            II id = encounter?.idCollection != null && encounter.idCollection.Count > 0 ? encounter.idCollection[0] : null;
-            return Get(requirement, id, "componentOf/encompassingEncounter/id");
+            return Get(requirement, GetEncounter(doc)?.idCollection?.FirstOrDefault(), "componentOf/encompassingEncounter/id");
         }
 
         public static II GetPatientId(Requirement requirement, ClinicalDocument doc)
@@ -154,12 +153,12 @@ namespace MinoTia.Utilities
 
         public static II GetAuthorId(Requirement requirement, ClinicalDocument doc)
         {
-            return Get(requirement, GetFirstAuthor(doc)?.assignedAuthor?.id, "author/assignedAuthor/id");
+            return Get(requirement, doc.authorCollection?.FirstOrDefault()?.assignedAuthor?.id, "author/assignedAuthor/id");
         }
 
         public static II GetAuthorInsitutionId(Requirement requirement, ClinicalDocument doc)
         {
-            return Get(requirement, GetFirstAuthor(doc)?.assignedAuthor?.representedOrganization?.id, "author/assignedAuthor/representedOrganization/id");
+            return Get(requirement, doc.authorCollection?.FirstOrDefault()?.assignedAuthor?.representedOrganization?.id, "author/assignedAuthor/representedOrganization/id");
         }
 
         /// <summary>A high bound earlier than the low one becomes the low one.</summary>
@@ -172,11 +171,6 @@ namespace MinoTia.Utilities
         private static EncompassingEncounter GetEncounter(ClinicalDocument doc)
         {
             return doc.componentOf?.encompassingEncounter;
-        }
-
-        private static Author GetFirstAuthor(ClinicalDocument doc)
-        {
-            return doc.authorCollection != null && doc.authorCollection.Count > 0 ? doc.authorCollection[0] : null;
         }
 
         private static T Get<T>(Requirement requirement, T value, string path) where T : class
