@@ -155,13 +155,20 @@ namespace MinoTia.DocumentManagement.Designers
                 if (data != null)
                 {
                     // The bytes go to a temp file because Archetype is constructed from a path
-                    // here.
+                    // here. The file is deleted once the archetype is read, whether it parses or not.
                     string tempFileName = System.IO.Path.GetTempFileName();
-                    System.IO.FileStream stream = System.IO.File.OpenWrite(tempFileName);
-                    stream.Write(data, 0, data.Length);
-                    stream.Close();
+                    Archetype arch;
+                    try
+                    {
+                        using (System.IO.FileStream stream = System.IO.File.OpenWrite(tempFileName))
+                            stream.Write(data, 0, data.Length);
 
-                    Archetype arch = new Archetype(tempFileName);
+                        arch = new Archetype(tempFileName);
+                    }
+                    finally
+                    {
+                        System.IO.File.Delete(tempFileName);
+                    }
                     global::MinoTia.HL7.CDA.ClinicalDocument doc = arch.DefinedObject as global::MinoTia.HL7.CDA.ClinicalDocument;
 
                     // This exception is caught below and only traced, so a non-CDA archetype still

@@ -305,8 +305,8 @@ namespace MinoTia.DocumentManagement.Viewers
                 }
                 else
                 {
-                    ReportChoice rc = new ReportChoice(doc, reports, false);
-                    rc.ShowDialog();
+                    using (ReportChoice rc = new ReportChoice(doc, reports, false))
+                        rc.ShowDialog();
                 }
             }
             catch (Exception e)
@@ -402,13 +402,13 @@ namespace MinoTia.DocumentManagement.Viewers
                     }
                     else if (reports.Count == 1)
                     {
-                        Form frm = new RepViewer(doc, reports[0]);
-                        frm.ShowDialog();
+                        using (Form frm = new RepViewer(doc, reports[0]))
+                            frm.ShowDialog();
                     }
                     else
                     {
-                        Form frm = new ReportChoice(doc, reports, true);
-                        frm.ShowDialog();
+                        using (Form frm = new ReportChoice(doc, reports, true))
+                            frm.ShowDialog();
                     }
                 }
                 catch
