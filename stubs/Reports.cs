@@ -40,11 +40,13 @@ namespace MinoTia.DocumentManagement.Module.CDA_Reports
             Button ok = new Button { Text = "OK", Dock = DockStyle.Bottom };
             ok.Click += delegate
             {
-                RepViewer viewer = new RepViewer(doc, (string)list.SelectedItem);
-                if (preview)
-                    viewer.ShowDialog();
-                else
-                    viewer.PrintReport();
+                using (RepViewer viewer = new RepViewer(doc, (string)list.SelectedItem))
+                {
+                    if (preview)
+                        viewer.ShowDialog();
+                    else
+                        viewer.PrintReport();
+                }
                 DialogResult = DialogResult.OK;
             };
             Controls.Add(list);

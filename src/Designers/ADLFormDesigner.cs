@@ -160,9 +160,7 @@ namespace MinoTia.DocumentManagement.Designers
                     Archetype arch;
                     try
                     {
-                        using (System.IO.FileStream stream = System.IO.File.OpenWrite(tempFileName))
-                            stream.Write(data, 0, data.Length);
-
+                        System.IO.File.WriteAllBytes(tempFileName, data);
                         arch = new Archetype(tempFileName);
                     }
                     finally
