@@ -40,9 +40,7 @@ namespace MinoTia.DocumentManagement.Designers
         public void Edit()
         {
             global::MinoTia.DocumentManagement.ClinicalNotes.ADLEditForm frm = new global::MinoTia.DocumentManagement.ClinicalNotes.ADLEditForm();
-            // Edit casts the template to IFile, so the ITemplate passed to Initialize must also
-            // implement IFile or this throws InvalidCastException.
-            frm.Data = ((global::MinoTia.DocumentManagement.IFile)_template).Data;
+            frm.Data = _template.Data;
             frm.FormClosed += new System.Windows.Forms.FormClosedEventHandler(frm_FormClosed);
             frm.Show();
         }
@@ -62,10 +60,10 @@ namespace MinoTia.DocumentManagement.Designers
             byte[] data = frm.Data;
             // This compares array references, not contents. An edited copy with identical bytes
             // still counts as changed, so the template is written back.
-            bool changed = (((global::MinoTia.DocumentManagement.IFile)_template).Data != data);
+            bool changed = (_template.Data != data);
             if (changed)
             {
-                ((global::MinoTia.DocumentManagement.IFile)_template).Data = data;
+                _template.Data = data;
             }
 
             OnDesignerDiscarded(changed);
@@ -144,11 +142,10 @@ namespace MinoTia.DocumentManagement.Designers
         public ITemplate CreateTemplate(byte[] data, string fileName)
         {
             ITemplate template = new Template();
-            global::MinoTia.DocumentManagement.IFile templateFile = (global::MinoTia.DocumentManagement.IFile)template;
-            templateFile.MimeType = "text/plain";
-            templateFile.ClassCode = PluginName;
-            templateFile.ItemType = "TEMPLATE";
-            templateFile.DocumentType = "TEMPLATE";
+            template.MimeType = "text/plain";
+            template.ClassCode = PluginName;
+            template.ItemType = "TEMPLATE";
+            template.DocumentType = "TEMPLATE";
 
             try
             {
@@ -181,7 +178,7 @@ namespace MinoTia.DocumentManagement.Designers
                     if (variant.FirstValue != null && variant.FirstValue is global::MinoTia.HL7.ITS.CE)
                     {
                         global::MinoTia.HL7.ITS.CE code = variant.FirstValue as global::MinoTia.HL7.ITS.CE;
-                        templateFile.Properties["typeCode"] = global::MinoTia.Utilities.HL7Util.BuildCV(code);
+                        template.Properties["typeCode"] = global::MinoTia.Utilities.HL7Util.BuildCV(code);
                     }
                 }
             }
@@ -194,12 +191,12 @@ namespace MinoTia.DocumentManagement.Designers
             sections.Add(global::MinoTia.Utilities.HL7Util.BuildCV("notSpecified", "notSpecified"));
             // Properties.Add throws if these keys already exist. That is fine here because the
             // template is newly created.
-            templateFile.Properties.Add("sections", sections);
-            templateFile.Properties.Add("templateUse", global::MinoTia.Utilities.HL7Util.BuildCV("ADL", ""));
+            template.Properties.Add("sections", sections);
+            template.Properties.Add("templateUse", global::MinoTia.Utilities.HL7Util.BuildCV("ADL", ""));
 
             // Data is assigned even when it is null, which gives a template with no content.
-            templateFile.Data = data;
-            templateFile.Name = fileName;
+            template.Data = data;
+            template.Name = fileName;
 
             return template;
         }
@@ -215,7 +212,7 @@ namespace MinoTia.DocumentManagement.Designers
             // returned code is "ADL" for templates built by CreateTemplate.
             global::MinoTia.Utilities.Guard.IsNullOrEmpty(template, "Template is null.");
 
-            global::MinoTia.HL7.ITS.CV templateUse = ((global::MinoTia.DocumentManagement.IFile)template).Properties["templateUse"] as global::MinoTia.HL7.ITS.CV;
+            global::MinoTia.HL7.ITS.CV templateUse = template.Properties["templateUse"] as global::MinoTia.HL7.ITS.CV;
             global::MinoTia.Utilities.Guard.IsNullOrEmpty(templateUse, "TemplateUse not defined");
 
             return templateUse.code;
