@@ -51,13 +51,9 @@ namespace MinoTia.HL7.ITS
         public INT(int value) { this.value = value; }
     }
 
-    public class BIN
+    public class ST
     {
         [XmlText] public string text;
-    }
-
-    public class ST : BIN
-    {
     }
 
     public class IVL_TS

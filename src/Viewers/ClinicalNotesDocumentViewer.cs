@@ -149,9 +149,9 @@ namespace MinoTia.DocumentManagement.Viewers
             // The newName argument is always overwritten with "title setId". For example,
             // "Discharge Note" with set id extension "42" gives "Discharge Note 42". The fallback
             // on the next line is therefore reached only if this format result is empty.
-            newName = string.Format("{0} {1}", ((global::MinoTia.HL7.ITS.BIN)doc.title).text, doc.setId.extension);
+            newName = string.Format("{0} {1}", doc.title.text, doc.setId.extension);
 
-            IFile clone = CreateFile(ConvertUtil.GetBytes(HL7Util.SerializeString(doc)), !string.IsNullOrEmpty(newName) ? newName : ((global::MinoTia.HL7.ITS.BIN)doc.title).text);
+            IFile clone = CreateFile(ConvertUtil.GetBytes(HL7Util.SerializeString(doc)), !string.IsNullOrEmpty(newName) ? newName : doc.title.text);
             // The clone keeps the source file's template id rather than the viewer's current
             // template.
             clone.TemplateId = file.TemplateId;
@@ -515,7 +515,7 @@ namespace MinoTia.DocumentManagement.Viewers
             ret.Properties["author"] = HL7Util.XmlClone(HL7Util.GetAuthorId(Requirement.Mandatory, cda));
             ret.Properties["authorInstitution"] = HL7Util.XmlClone(HL7Util.GetAuthorInsitutionId(Requirement.Mandatory, cda));
             if (cda != null && cda.title != null)
-                ret.Name = string.Format("{0} {1}", ((global::MinoTia.HL7.ITS.BIN)cda.title).text, NameProposer.GetFileSetId(p));
+                ret.Name = string.Format("{0} {1}", cda.title.text, NameProposer.GetFileSetId(p));
             #endregion
 
             return ret;
