@@ -46,7 +46,7 @@ namespace MinoTia.DocumentManagement
         System.Drawing.Icon Icon { get; }
         bool AllowNew { get; }
         bool AllowAttach { get; }
-        void Initialize(ITemplate template, IFile file, DMContext data);
+        void Initialize(ITemplate template, IFile file, DMContext context);
         bool CanHandleFile(IFile file);
         IFile CreateFile(byte[] data, string name);
         IFile Clone(IFile file, string newName);

@@ -178,15 +178,15 @@ namespace MinoTia.DocumentManagement.Viewers
         /// The ClinicalNotesApplication is created only once per viewer. Later calls, such as
         /// preview reloads, only replace its document.
         /// </summary>
-        public void Initialize(ITemplate template, IFile file, DMContext data)
+        public void Initialize(ITemplate template, IFile file, DMContext context)
         {
             _template = template;
             _file = file;
-            _context = data;
+            _context = context;
 
             if (_cApplication == null)
             {
-                _cApplication = new MinoTia.ClinicalNotes.ClinicalNotesApplication(data);
+                _cApplication = new MinoTia.ClinicalNotes.ClinicalNotesApplication(context);
             }
 
             // A null file or null data leaves the previously loaded document in place.
@@ -470,9 +470,9 @@ namespace MinoTia.DocumentManagement.Viewers
         /// type defaults to HOSP in HL7 RoleCode. Service start defaults to now when the encounter
         /// has no start time.
         /// </summary>
-        private IFile CreateFile(string p)
+        private IFile CreateFile(string document)
         {
-            ClinicalDocument cda = HL7Util.DeserializeString<ClinicalDocument>(p);
+            ClinicalDocument cda = HL7Util.DeserializeString<ClinicalDocument>(document);
             IFile ret = new File();
             ret.ClassCode = PluginName;
             if (_template != null) ret.TemplateId = _template.Id;
@@ -515,7 +515,7 @@ namespace MinoTia.DocumentManagement.Viewers
             ret.Properties["author"] = HL7Util.XmlClone(HL7Util.GetAuthorId(Requirement.Mandatory, cda));
             ret.Properties["authorInstitution"] = HL7Util.XmlClone(HL7Util.GetAuthorInsitutionId(Requirement.Mandatory, cda));
             if (cda != null && cda.title != null)
-                ret.Name = string.Format("{0} {1}", cda.title.text, NameProposer.GetFileSetId(p));
+                ret.Name = string.Format("{0} {1}", cda.title.text, NameProposer.GetFileSetId(document));
             #endregion
 
             return ret;
